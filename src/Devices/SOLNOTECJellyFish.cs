@@ -416,7 +416,7 @@ namespace SOLNOTEC.Devices
             string send = jsonObject.ToString(Formatting.None);
             CPLLCWS wsLocal = ws;
 
-            // Returns false without sending when no socket is connected; vtSelect reports this.
+            // Returns false without sending when no socket is connected; queue reports this.
             if (wsLocal == null || disposed || !wsLocal.Connected)
                 return false;
 
@@ -500,7 +500,7 @@ namespace SOLNOTEC.Devices
                     bool available = listed && isOnline;
                     if (jellyFishZone.isListed != listed || jellyFishZone.isAvailable != available)
                     {
-                        jellyFishZone.vtListed(listed);
+                        jellyFishZone.setListed(listed);
                         jellyFishZone.isAvailable = available;
                         notify.Add(jellyFishZone);
                     }
@@ -555,7 +555,7 @@ namespace SOLNOTEC.Devices
                 // fallback adds another pattern.
                 foreach (var kvp in paths.Where(kvp =>
                              vPatterns.All(p =>
-                                 p.Path != kvp.Key || p.Fallback != kvp.Value)))
+                                 p.Folder != kvp.Key || p.Title != kvp.Value)))
                 {
                     vPatterns.Add(new JellyFishPattern(this, kvp.Key, kvp.Value)
                     {
@@ -568,9 +568,9 @@ namespace SOLNOTEC.Devices
 
                 foreach (var pattern in vPatterns)
                 {
-                    // Saved state is decided by path alone, so every pattern sharing a listed path
-                    // counts as saved.
-                    bool savable = listed.Contains(pattern.Path);
+                    // Saved state is decided by folder alone, so every pattern sharing a listed
+                    // folder counts as saved.
+                    bool savable = listed.Contains(pattern.Folder);
                     bool available = savable && isOnline;
 
                     if (pattern.isSaved != savable || pattern.isAvailable != available)
@@ -616,7 +616,7 @@ namespace SOLNOTEC.Devices
             {
                 var oldString = jellyFishZone.ToString();
 
-                jellyFishZone.vtPattern(key, look);
+                jellyFishZone.withSOLNOTECLook(key, look);
 
                 if (jellyFishZone.ToString() != oldString)
                     vpNotify(jellyFishZone);
@@ -665,7 +665,7 @@ namespace SOLNOTEC.Devices
 
             mode = mode.Trim();
 
-            zone.vtActive(active != 0, mode, look);
+            zone.withSOLNOTECName(active != 0, mode, look);
 
             // A saved look is fetched only when the zone is active under a named mode and the
             // reply carried no look.
@@ -809,7 +809,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        internal bool vtSelect(IEnumerable<string> zones, bool active, string path, JObject look)
+        internal bool queue(IEnumerable<string> zones, bool active, string path, JObject look)
         {
             onConsole?.Invoke(string.Format(ao.kg(-336954935), active, path));
 
@@ -866,7 +866,7 @@ namespace SOLNOTEC.Devices
             if (zones.Count == 0)
                 return;
 
-            if (!vtSelect(zones.Select(zone => zone.Name), true, pattern.Path, null))
+            if (!queue(zones.Select(zone => zone.Name), true, pattern.Path, null))
                 return;
 
             // Zones are updated locally once the send succeeds; if the look is not cached yet, it
@@ -877,7 +877,7 @@ namespace SOLNOTEC.Devices
             {
                 var oldString = z.ToString();
 
-                z.vtActive(true, pattern.Path, cached);
+                z.withSOLNOTECName(true, pattern.Path, cached);
 
                 if (z.ToString() != oldString)
                     vpNotify(z);
@@ -887,7 +887,7 @@ namespace SOLNOTEC.Devices
                 vxLoad(pattern.Path);
         }
 
-        internal void vtShow(JellyFishZone zone)
+        internal void queue(JellyFishZone zone)
         {
             onConsole?.Invoke(ao.kg(-336953848) + zone.Name);
 

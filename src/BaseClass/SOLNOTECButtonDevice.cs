@@ -1,0 +1,10 @@
+namespace SOLNOTEC.BaseClass
+{
+    public class SOLNOTECButtonDevice : SOLNOTECBaseDevice
+    {
+        public virtual void setPress()
+        {
+            onConsole?.Invoke("setPress");
+        }
+    }
+}
