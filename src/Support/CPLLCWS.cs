@@ -64,7 +64,8 @@ namespace SOLNOTEC.Support
             try
             {
                 await socket.ConnectAsync(uri, cancel.Token);
-                vxRaise(onOpened);
+                if (!disposed)
+                    onOpened?.Invoke();
 
                 while (true)
                 {
@@ -81,7 +82,8 @@ namespace SOLNOTEC.Support
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
                         await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
-                        vxRaise(onClosed);
+                        if (!disposed)
+                            onClosed?.Invoke();
                         return;
                     }
 
@@ -100,7 +102,8 @@ namespace SOLNOTEC.Support
             catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
             {
                 onConsole?.Invoke("Silent for " + SilentSeconds + " s: " + uri);
-                vxRaise(onClosed);
+                if (!disposed)
+                    onClosed?.Invoke();
             }
             catch (Exception e)
             {
@@ -134,12 +137,6 @@ namespace SOLNOTEC.Support
                 if (!disposed)
                     onError?.Invoke(e.Message);
             }
-        }
-
-        private void vxRaise(Action action)
-        {
-            if (!disposed)
-                action?.Invoke();
         }
 
         public void Dispose()

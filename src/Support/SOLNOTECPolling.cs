@@ -50,6 +50,8 @@ namespace SOLNOTEC.Support
 
         public void Dispose()
         {
+            onConsole?.Invoke("Polling dispose");
+
             lock (timerLock)
             {
                 disposed = true;
