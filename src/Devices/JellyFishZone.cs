@@ -252,6 +252,8 @@ namespace SOLNOTEC.Devices {
                     return false;
                 setFile(filepath);
                 setLook(null);
+                // The file's look has not loaded, so the level is only kept, for I and setOn.
+                _lastOn = i;
                 }
             else {
                 look = JellyFishLook.withBrightness(look, (int)Math.Round(i * 100.0));

@@ -41,7 +41,8 @@ namespace SOLNOTEC.Devices
         private void vName(string value) => iName = value;
 
         /// <summary>
-        /// Serialises whole Link calls, including their waits for the first replies.
+        /// Serialises whole Link calls, including their waits for the first replies, and the
+        /// reconnect retry.
         /// </summary>
         private readonly object linkLock = new object();
         /// <summary>
@@ -341,15 +342,19 @@ namespace SOLNOTEC.Devices
 
             // One-shot retry after 2 seconds. The checks are repeated inside because Dispose or
             // another vxConnect may have replaced ws by then.
+            // Under linkLock, so a Link running vxConnect and this retry never both open a socket.
             wsTimer = new SOLNOTECTimer(() =>
             {
-                if (disposed || !ReferenceEquals(wsInstance, ws))
-                    return;
+                lock (linkLock)
+                {
+                    if (disposed || !ReferenceEquals(wsInstance, ws))
+                        return;
 
-                wsInstance.Dispose();
+                    wsInstance.Dispose();
 
-                if (!disposed && ReferenceEquals(wsInstance, ws))
-                    vxConnect();
+                    if (!disposed && ReferenceEquals(wsInstance, ws))
+                        vxConnect();
+                }
             }, 2.0, false, false);
         }
 
