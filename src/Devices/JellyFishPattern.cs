@@ -33,7 +33,7 @@ namespace SOLNOTEC.Devices {
         public string Title { get { return _title; } }
         public string Path { get { return Folder + "\\" + Title; } }
         public bool isSaved { get { return _isSaved; } }
-        internal void vtListed(bool v) { _isSaved = v; }
+        internal void setSaved(bool v) { _isSaved = v; }
 
 
         public override string ToString() {
@@ -47,7 +47,7 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         public override void setPress() {
             onConsole?.Invoke("Set press: " + Name);
-            Owner.vtRecall(this);
+            Owner.recall(this);
         }
         }
 

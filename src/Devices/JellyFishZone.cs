@@ -74,7 +74,7 @@ namespace SOLNOTEC.Devices {
             lock (_lock) {
                 filepath = filepath ?? string.Empty;
                 if (look == null && filepath != string.Empty)
-                    look = Owner.vaPatternByPath(filepath);
+                    look = Owner.getLook(filepath);
 
                 // A new file whose look could not be loaded drops the old look, so stale colours
                 // are not shown under the new file. withSOLNOTECLook can fill it in later.
@@ -243,7 +243,7 @@ namespace SOLNOTEC.Devices {
         bool trySetOn(double on, JObject look, string filepath) {
             onConsole?.Invoke(string.Format("ID: {0} - setOn: {1}", ID, on));
             double i = Math.Max(0.01, Math.Min(1.0, on));
-            if (look == null && !Owner.vtHas(filepath)) {
+            if (look == null && !Owner.hasLook(filepath)) {
                 filepath = string.Empty;
                 look = JellyFishLook.white();
                 }

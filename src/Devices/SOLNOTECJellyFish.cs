@@ -310,7 +310,7 @@ namespace SOLNOTEC.Devices
 
                 foreach (var pattern in vPatterns)
                 {
-                    pattern.vtListed(false);
+                    pattern.setSaved(false);
                     pattern.isAvailable = false;
                 }
             }
@@ -580,7 +580,7 @@ namespace SOLNOTEC.Devices
 
                     if (pattern.isSaved != savable || pattern.isAvailable != available)
                     {
-                        pattern.vtListed(savable);
+                        pattern.setSaved(savable);
                         pattern.isAvailable = available;
                         notify.Add(pattern);
                     }
@@ -703,7 +703,7 @@ namespace SOLNOTEC.Devices
             vxSend(ao.kg(-336954622), new[] { name.Substring(0, separator), name.Substring(separator + 1) });
         }
 
-        internal JObject vaPatternByPath(string path)
+        internal JObject getLook(string path)
         {
             onConsole?.Invoke(ao.kg(-336955193) + path);
 
@@ -801,7 +801,7 @@ namespace SOLNOTEC.Devices
                 vpOnPollTimedout();
         }
 
-        internal bool vtHas(string path)
+        internal bool hasLook(string path)
         {
             onConsole?.Invoke(ao.kg(-336955094) + path + ao.kg(-336954510));
 
@@ -819,7 +819,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format(ao.kg(-336954935), active, path));
 
             // Activation needs either a custom look or a saved path; deactivation needs neither.
-            if (active && look == null && !vtHas(path))
+            if (active && look == null && !hasLook(path))
             {
                 onConsole?.Invoke(ao.kg(-336954898) + path + ao.kg(-336954998));
                 return false;
@@ -857,7 +857,7 @@ namespace SOLNOTEC.Devices
             return result;
         }
 
-        internal void vtRecall(JellyFishPattern pattern)
+        internal void recall(JellyFishPattern pattern)
         {
             onConsole?.Invoke(ao.kg(-336953748) + pattern.Path + ao.kg(-336954510));
 
@@ -876,7 +876,7 @@ namespace SOLNOTEC.Devices
 
             // Zones are updated locally once the send succeeds; if the look is not cached yet, it
             // is fetched below.
-            JObject cached = vaPatternByPath(pattern.Path);
+            JObject cached = getLook(pattern.Path);
 
             foreach (JellyFishZone z in zones)
             {
