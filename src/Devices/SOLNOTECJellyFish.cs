@@ -32,13 +32,13 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private volatile bool disposed;
 
-        private int iPort = defaultPort;
-        public int Port => iPort;
-        private void vPort(int value) => iPort = value;
+        private int port = defaultPort;
+        public int Port => port;
+        private void setPort(int value) => port = value;
 
-        private string iName = string.Empty;
-        public string Name => iName;
-        private void vName(string value) => iName = value;
+        private string name = string.Empty;
+        public string Name => name;
+        private void setName(string value) => name = value;
 
         /// <summary>
         /// Serialises whole Link calls, including their waits for the first replies, and the
@@ -46,42 +46,42 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private readonly object linkLock = new object();
         /// <summary>
-        /// Guards the zone and pattern lists, the pattern cache, the in-flight list, azItems and
-        /// vNotified.
+        /// Guards the zone and pattern lists, the pattern cache, the in-flight list, probeReplies
+        /// and notified.
         /// </summary>
         private readonly object zoneLock = new object();
 
-        private readonly List<JellyFishZone> vZones = new List<JellyFishZone>();
+        private readonly List<JellyFishZone> zones = new List<JellyFishZone>();
         /// <summary>
         /// Returns a copy, so callers can iterate and call back into this class without holding
         /// zoneLock.
         /// </summary>
-        public List<JellyFishZone> Zones { get { lock (zoneLock) { return vZones.ToList(); } } }
+        public List<JellyFishZone> Zones { get { lock (zoneLock) { return zones.ToList(); } } }
 
-        private readonly List<JellyFishPattern> vPatterns = new List<JellyFishPattern>();
-        public List<JellyFishPattern> Patterns { get { lock (zoneLock) { return vPatterns.ToList(); } } }
+        private readonly List<JellyFishPattern> patterns = new List<JellyFishPattern>();
+        public List<JellyFishPattern> Patterns { get { lock (zoneLock) { return patterns.ToList(); } } }
 
-        private readonly Dictionary<string, JObject> vPatternCache = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> patternCache = new Dictionary<string, JObject>();
         /// <summary>
         /// Pattern looks requested and not yet answered, so each is asked for once. Cleared on
         /// every zone reply and on address change, so it can be asked for again.
         /// </summary>
-        private readonly List<string> vPatternInFlight = new List<string>();
+        private readonly List<string> patternInFlight = new List<string>();
 
         /// <summary>
         /// Last probe reply per zone name. Kept so a zone created later by a list reply can be
         /// configured at once.
         /// </summary>
-        private readonly Dictionary<string, JObject> azItems = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> probeReplies = new Dictionary<string, JObject>();
 
         /// <summary>
         /// Devices already passed to onAdd. vpNotify only sends onUpdate for these, so an update
         /// never comes before its add.
         /// </summary>
-        private readonly List<SOLNOTECBaseDevice> vNotified = new List<SOLNOTECBaseDevice>();
+        private readonly List<SOLNOTECBaseDevice> notified = new List<SOLNOTECBaseDevice>();
 
-        private readonly SOLNOTECPolling vZonePolling = new SOLNOTECPolling();
-        private readonly SOLNOTECPolling vProbePolling = new SOLNOTECPolling();
+        private readonly SOLNOTECPolling zonePolling = new SOLNOTECPolling();
+        private readonly SOLNOTECPolling heartbeatPolling = new SOLNOTECPolling();
 
         /// <summary>
         /// Set by the first list and zone replies; Link waits on them, and Dispose sets them to
@@ -94,11 +94,11 @@ namespace SOLNOTEC.Devices
 
         public SOLNOTECJellyFish()
         {
-            vZonePolling.onTimedout = vpOnPollTimedout;
-            vZonePolling.onException = vpOnPollException;
+            zonePolling.onTimedout = vpOnPollTimedout;
+            zonePolling.onException = vpOnPollException;
 
-            vProbePolling.onTimedout = vxOnHeartbeatTimedout;
-            vProbePolling.onException = vxOnHeartbeatException;
+            heartbeatPolling.onTimedout = vxOnHeartbeatTimedout;
+            heartbeatPolling.onException = vxOnHeartbeatException;
         }
 
         public override void Dispose()
@@ -111,8 +111,8 @@ namespace SOLNOTEC.Devices
                 zonesListed.Set();
                 patternsListed.Set();
 
-                vZonePolling.Dispose();
-                vProbePolling.Dispose();
+                zonePolling.Dispose();
+                heartbeatPolling.Dispose();
                 wsTimer?.Dispose();
 
                 // The field is cleared before disposing, so close callbacks from the old socket
@@ -132,8 +132,8 @@ namespace SOLNOTEC.Devices
             onConsole = console;
             onConsole?.Invoke(ao.kg(-336956377));
 
-            vZonePolling.onConsole = console;
-            vProbePolling.onConsole = console;
+            zonePolling.onConsole = console;
+            heartbeatPolling.onConsole = console;
             JellyFishLook.onConsole = console;
 
             CPLLCWS wsLocal = ws;
@@ -155,7 +155,7 @@ namespace SOLNOTEC.Devices
 
             // Before the first Link only the value is stored; Link starts polling with it.
             if (isLinked && !disposed)
-                vZonePolling.Start(pollingSeconds);
+                zonePolling.Start(pollingSeconds);
         }
 
         public void Link(string address, int port = defaultPort)
@@ -188,7 +188,7 @@ namespace SOLNOTEC.Devices
                     Address = address;
                     // Ports outside 1..65535 fall back to the default, e.g. 0 or 70000 become
                     // 9000.
-                    vPort(port > 0 && port < 65536 ? port : defaultPort);
+                    setPort(port > 0 && port < 65536 ? port : defaultPort);
 
                     foreach (var cppllcBaseDevice in vxAllDevices())
                         cppllcBaseDevice.Address = Address;
@@ -225,11 +225,11 @@ namespace SOLNOTEC.Devices
                     if (!isOnline)
                         onError?.Invoke(ao.kg(-336956089) + Address + ao.kg(-336956060));
 
-                    vZonePolling.onConsole = onConsole;
-                    vProbePolling.onConsole = onConsole;
+                    zonePolling.onConsole = onConsole;
+                    heartbeatPolling.onConsole = onConsole;
 
-                    vZonePolling.Start(pollingSeconds);
-                    vProbePolling.Start(cHeartbeat);
+                    zonePolling.Start(pollingSeconds);
+                    heartbeatPolling.Start(cHeartbeat);
                 }
                 catch (Exception e)
                 {
@@ -305,10 +305,10 @@ namespace SOLNOTEC.Devices
 
             lock (zoneLock)
             {
-                vPatternCache.Clear();
-                vPatternInFlight.Clear();
+                patternCache.Clear();
+                patternInFlight.Clear();
 
-                foreach (var pattern in vPatterns)
+                foreach (var pattern in patterns)
                 {
                     pattern.setSaved(false);
                     pattern.isAvailable = false;
@@ -453,7 +453,7 @@ namespace SOLNOTEC.Devices
 
                 // Sections are handled independently; one message may carry several.
                 if (root[ao.kg(-336955972)] is JValue nameValue && nameValue.Type == JTokenType.String)
-                    vName(((string)nameValue).Trim());
+                    setName(((string)nameValue).Trim());
 
                 if (root[ao.kg(-336954803)] is JObject items)
                     vxOnList(items);
@@ -484,7 +484,7 @@ namespace SOLNOTEC.Devices
             lock (zoneLock)
             {
                 // Only names not seen before create zones.
-                foreach (string name1 in names.Where(n => vZones.All(k => k.Name != n)))
+                foreach (string name1 in names.Where(n => zones.All(k => k.Name != n)))
                 {
                     var z = new JellyFishZone(this, name1)
                     {
@@ -493,13 +493,13 @@ namespace SOLNOTEC.Devices
                     };
 
                     // Applies a probe reply that arrived before the zone existed.
-                    if (azItems.TryGetValue(name1, out JObject item))
+                    if (probeReplies.TryGetValue(name1, out JObject item))
                         config.Add(new KeyValuePair<JellyFishZone, JObject>(z, item));
 
-                    vZones.Add(z);
+                    zones.Add(z);
                 }
 
-                foreach (var jellyFishZone in vZones)
+                foreach (var jellyFishZone in zones)
                 {
                     bool listed = names.Contains(jellyFishZone.Name);
                     bool available = listed && isOnline;
@@ -554,15 +554,15 @@ namespace SOLNOTEC.Devices
 
             lock (zoneLock)
             {
-                vPatternInFlight.Clear();
+                patternInFlight.Clear();
 
                 // A pattern is identified by path and fallback together; the same path with a new
                 // fallback adds another pattern.
                 foreach (var kvp in paths.Where(kvp =>
-                             vPatterns.All(p =>
+                             patterns.All(p =>
                                  p.Folder != kvp.Key || p.Title != kvp.Value)))
                 {
-                    vPatterns.Add(new JellyFishPattern(this, kvp.Key, kvp.Value)
+                    patterns.Add(new JellyFishPattern(this, kvp.Key, kvp.Value)
                     {
                         onConsole = onConsole,
                         onException = onException
@@ -571,7 +571,7 @@ namespace SOLNOTEC.Devices
 
                 var listed = paths.Select(kvp => kvp.Key).ToList();
 
-                foreach (var pattern in vPatterns)
+                foreach (var pattern in patterns)
                 {
                     // Saved state is decided by folder alone, so every pattern sharing a listed
                     // folder counts as saved.
@@ -615,7 +615,7 @@ namespace SOLNOTEC.Devices
             string key = path + ao.kg(-336956317) + fallback;
 
             lock (zoneLock)
-                vPatternCache[key] = look;
+                patternCache[key] = look;
 
             foreach (var jellyFishZone in Zones)
             {
@@ -645,7 +645,7 @@ namespace SOLNOTEC.Devices
             {
                 // Stored even for names with no zone yet, for vxOnList to apply later.
                 foreach (string name in names)
-                    azItems[name] = root;
+                    probeReplies[name] = root;
             }
 
             foreach (var jellyFishZone in Zones.Where(zone => names.Contains(zone.Name)))
@@ -690,14 +690,14 @@ namespace SOLNOTEC.Devices
                 // No request when the look is cached, already requested, or the name is not a
                 // known pattern path.
                 if (separator <= 0
-                    || vPatternCache.ContainsKey(name)
-                    || vPatternInFlight.Contains(name)
-                    || vPatterns.All(pattern => pattern.Path != name))
+                    || patternCache.ContainsKey(name)
+                    || patternInFlight.Contains(name)
+                    || patterns.All(pattern => pattern.Path != name))
                 {
                     return;
                 }
 
-                vPatternInFlight.Add(name);
+                patternInFlight.Add(name);
             }
 
             vxSend(ao.kg(-336954622), new[] { name.Substring(0, separator), name.Substring(separator + 1) });
@@ -710,7 +710,7 @@ namespace SOLNOTEC.Devices
             lock (zoneLock)
             {
                 // Returns a deep copy so callers cannot change the cached look.
-                return path != null && vPatternCache.TryGetValue(path, out var pattern)
+                return path != null && patternCache.TryGetValue(path, out var pattern)
                     ? (JObject)pattern.DeepClone()
                     : null;
             }
@@ -731,10 +731,10 @@ namespace SOLNOTEC.Devices
                 isOnline = on;
 
                 // Available requires both online and listed by the controller.
-                foreach (var zone in vZones)
+                foreach (var zone in zones)
                     zone.isAvailable = on && zone.isListed;
 
-                foreach (var pattern in vPatterns)
+                foreach (var pattern in patterns)
                     pattern.isAvailable = on && pattern.isSaved;
 
                 notify = vxAllDevices();
@@ -752,7 +752,7 @@ namespace SOLNOTEC.Devices
 
             lock (zoneLock)
             {
-                return vZones.Cast<SOLNOTECBaseDevice>().Concat(vPatterns).ToList();
+                return zones.Cast<SOLNOTECBaseDevice>().Concat(patterns).ToList();
             }
         }
 
@@ -766,10 +766,10 @@ namespace SOLNOTEC.Devices
             {
                 // vxAllDevices takes zoneLock again; Monitor locks are re-entrant on the same
                 // thread.
-                add = vxAllDevices().Where(device => !vNotified.Contains(device)).ToList();
+                add = vxAllDevices().Where(device => !notified.Contains(device)).ToList();
                 // Marked under the lock before onAdd runs, so each device is added once even when
                 // replies race.
-                vNotified.AddRange(add);
+                notified.AddRange(add);
             }
 
             foreach (var device in add)
@@ -786,7 +786,7 @@ namespace SOLNOTEC.Devices
             bool notify;
 
             lock (zoneLock)
-                notify = vNotified.Contains(device);
+                notify = notified.Contains(device);
 
             if (notify && !disposed)
                 onUpdate?.Invoke(device);
@@ -810,7 +810,7 @@ namespace SOLNOTEC.Devices
 
             lock (zoneLock)
             {
-                return vPatterns.Any(pattern => pattern.Path == path && pattern.isSaved);
+                return patterns.Any(pattern => pattern.Path == path && pattern.isSaved);
             }
         }
 
