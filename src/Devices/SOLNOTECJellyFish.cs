@@ -64,7 +64,7 @@ namespace SOLNOTEC.Devices
         private readonly Dictionary<string, JObject> patternCache = new Dictionary<string, JObject>();
         /// <summary>
         /// Pattern looks requested and not yet answered, so each is asked for once. Cleared on
-        /// every zone reply and on address change, so it can be asked for again.
+        /// every pattern list and on address change, so it can be asked for again.
         /// </summary>
         private readonly List<string> patternInFlight = new List<string>();
 
@@ -75,8 +75,8 @@ namespace SOLNOTEC.Devices
         private readonly Dictionary<string, JObject> probeReplies = new Dictionary<string, JObject>();
 
         /// <summary>
-        /// Devices already passed to onAdd. vpNotify only sends onUpdate for these, so an update
-        /// never comes before its add.
+        /// Devices already passed to onAdd. notifyUpdate only sends onUpdate for these, so an
+        /// update never comes before its add.
         /// </summary>
         private readonly List<SOLNOTECBaseDevice> notified = new List<SOLNOTECBaseDevice>();
 
@@ -84,7 +84,7 @@ namespace SOLNOTEC.Devices
         private readonly SOLNOTECPolling heartbeatPolling = new SOLNOTECPolling();
 
         /// <summary>
-        /// Set by the first list and zone replies; Link waits on them, and Dispose sets them to
+        /// Set by the first zone and pattern lists; Link waits on them, and Dispose sets them to
         /// release a waiting Link.
         /// </summary>
         private readonly ManualResetEvent zonesListed = new ManualResetEvent(false);
@@ -94,11 +94,11 @@ namespace SOLNOTEC.Devices
 
         public SOLNOTECJellyFish()
         {
-            zonePolling.onTimedout = vpOnPollTimedout;
-            zonePolling.onException = vpOnPollException;
+            zonePolling.onTimedout = pollTimedout;
+            zonePolling.onException = pollException;
 
-            heartbeatPolling.onTimedout = vxOnHeartbeatTimedout;
-            heartbeatPolling.onException = vxOnHeartbeatException;
+            heartbeatPolling.onTimedout = heartbeatTimedout;
+            heartbeatPolling.onException = heartbeatException;
         }
 
         public override void Dispose()
@@ -116,7 +116,7 @@ namespace SOLNOTEC.Devices
                 wsTimer?.Dispose();
 
                 // The field is cleared before disposing, so close callbacks from the old socket
-                // fail the ReferenceEquals check in vpOnClosed.
+                // fail the ReferenceEquals check in socketClosed.
                 var oldWs = ws;
                 ws = null;
                 oldWs?.Dispose();
@@ -183,14 +183,14 @@ namespace SOLNOTEC.Devices
                     // Cached looks belong to the previous controller, so they are dropped when the
                     // address changes.
                     if (Address != string.Empty && Address != address)
-                        vxResetPatterns();
+                        resetPatterns();
 
                     Address = address;
                     // Ports outside 1..65535 fall back to the default, e.g. 0 or 70000 become
                     // 9000.
                     setPort(port > 0 && port < 65536 ? port : defaultPort);
 
-                    foreach (var cppllcBaseDevice in vxAllDevices())
+                    foreach (var cppllcBaseDevice in allDevices())
                         cppllcBaseDevice.Address = Address;
 
                     // Reset before connecting, so the waits below return only on replies to this
@@ -198,7 +198,7 @@ namespace SOLNOTEC.Devices
                     zonesListed.Reset();
                     patternsListed.Reset();
 
-                    vxConnect();
+                    connect();
 
                     // One deadline is shared by both waits, so Link blocks at most 10 seconds: if
                     // zones arrive after 7 s, patterns get 3 s; if zones take all 10, the pattern
@@ -218,9 +218,9 @@ namespace SOLNOTEC.Devices
                     // through onError instead of failing the link.
                     isLinked = true;
 
-                    // Adds what is known so far; list and zone replies that arrive later add the
-                    // rest because isLinked is now true.
-                    vxAddDevices();
+                    // Adds what is known so far; zone and pattern lists that arrive later add
+                    // the rest because isLinked is now true.
+                    addDevices();
 
                     if (!isOnline)
                         onError?.Invoke(ao.kg(-336956089) + Address + ao.kg(-336956060));
@@ -242,7 +242,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void vxConnect()
+        private void connect()
         {
             onConsole?.Invoke(string.Format(ao.kg(-336955959), Address, Port));
 
@@ -259,20 +259,20 @@ namespace SOLNOTEC.Devices
 
             // Only on reconnect; the first connect leaves the online state unchanged.
             if (oldWs != null)
-                vxSetOnline(false);
+                setOnline(false);
 
             // Declared first so the close and error lambdas capture this exact instance, which
-            // vpOnClosed compares with ws.
+            // socketClosed compares with ws.
             CPLLCWS newWS = null;
             newWS = new CPLLCWS
             {
                 onConsole = onConsole,
                 onException = onException,
 
-                onOpened = vxOnOpened,
-                onClosed = () => vpOnClosed(newWS),
-                onError = message => vpOnClosed(newWS),
-                onMessageReceived = vxOnMessage,
+                onOpened = socketOpened,
+                onClosed = () => socketClosed(newWS),
+                onError = message => socketClosed(newWS),
+                onMessageReceived = messageReceived,
 
                 SilentSeconds = cSilent
             };
@@ -299,7 +299,7 @@ namespace SOLNOTEC.Devices
             newWS.Open();
         }
 
-        private void vxResetPatterns()
+        private void resetPatterns()
         {
             onConsole?.Invoke(ao.kg(-336955914) + Address);
 
@@ -316,18 +316,18 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void vxOnOpened()
+        private void socketOpened()
         {
             onConsole?.Invoke(ao.kg(-336956015) + Address);
 
             // Sends the heartbeat command and the two requests each poll sends, so state fills in
             // right after opening.
-            vxSend(ao.kg(-336955972), Array.Empty<string>());
-            vxSend(ao.kg(-336954803), Array.Empty<string>());
-            vxSend(ao.kg(-336954791), Array.Empty<string>());
+            send(ao.kg(-336955972), Array.Empty<string>());
+            send(ao.kg(-336954803), Array.Empty<string>());
+            send(ao.kg(-336954791), Array.Empty<string>());
         }
 
-        private void vpOnClosed(CPLLCWS wsInstance)
+        private void socketClosed(CPLLCWS wsInstance)
         {
             onConsole?.Invoke(ao.kg(-336954781) + Address);
 
@@ -336,13 +336,13 @@ namespace SOLNOTEC.Devices
             if (disposed || !ReferenceEquals(wsInstance, ws))
                 return;
 
-            vxSetOnline(false);
+            setOnline(false);
 
             wsTimer?.Dispose();
 
             // One-shot retry after 2 seconds. The checks are repeated inside because Dispose or
-            // another vxConnect may have replaced ws by then.
-            // Under linkLock, so a Link running vxConnect and this retry never both open a socket.
+            // another connect may have replaced ws by then.
+            // Under linkLock, so a Link running connect and this retry never both open a socket.
             wsTimer = new SOLNOTECTimer(() =>
             {
                 lock (linkLock)
@@ -353,34 +353,34 @@ namespace SOLNOTEC.Devices
                     wsInstance.Dispose();
 
                     if (!disposed && ReferenceEquals(wsInstance, ws))
-                        vxConnect();
+                        connect();
                 }
             }, 2.0, false, false);
         }
 
-        private void vxOnHeartbeatTimedout()
+        private void heartbeatTimedout()
         {
             onConsole?.Invoke(ao.kg(-336954866) + Address);
 
             if (!disposed && isListening)
-                vxSend(ao.kg(-336955972), Array.Empty<string>());
+                send(ao.kg(-336955972), Array.Empty<string>());
         }
 
-        private void vpOnPollTimedout()
+        private void pollTimedout()
         {
             onConsole?.Invoke(ao.kg(-336954834) + Address);
 
             if (disposed || !isListening)
                 return;
 
-            vxSend(ao.kg(-336954803), Array.Empty<string>());
-            vxSend(ao.kg(-336954791), Array.Empty<string>());
+            send(ao.kg(-336954803), Array.Empty<string>());
+            send(ao.kg(-336954791), Array.Empty<string>());
 
             // Probes every known zone, including ones the controller no longer lists.
-            vxProbe(Zones.Select(zone => zone.Name));
+            probe(Zones.Select(zone => zone.Name));
         }
 
-        private void vxSend(string command, string[] list)
+        private void send(string command, string[] list)
         {
             onConsole?.Invoke(ao.kg(-336954677) + command + ao.kg(-336956588) + string.Join(ao.kg(-336954671), list));
 
@@ -394,14 +394,14 @@ namespace SOLNOTEC.Devices
             JArray data = new JArray();
             data.Add(array);
 
-            vxSend(new JObject
+            send(new JObject
             {
                 { ao.kg(-336954647), ao.kg(-336954649) },
                 { ao.kg(-336954633), data }
             });
         }
 
-        private void vxProbe(IEnumerable<string> list)
+        private void probe(IEnumerable<string> list)
         {
             onConsole?.Invoke(ao.kg(-336954739));
 
@@ -411,10 +411,10 @@ namespace SOLNOTEC.Devices
             if (names.Length == 0)
                 return;
 
-            vxSend(ao.kg(-336954706), names);
+            send(ao.kg(-336954706), names);
         }
 
-        private bool vxSend(JObject jsonObject)
+        private bool send(JObject jsonObject)
         {
             onConsole?.Invoke(ao.kg(-336954691) + Address + ao.kg(-336956588) + jsonObject.ToString(Formatting.None));
 
@@ -430,7 +430,7 @@ namespace SOLNOTEC.Devices
             return true;
         }
 
-        private void vxOnMessage(string message)
+        private void messageReceived(string message)
         {
             onConsole?.Invoke(ao.kg(-336954534) + Address + ao.kg(-336954501) + message + ao.kg(-336954510));
 
@@ -449,23 +449,23 @@ namespace SOLNOTEC.Devices
                 JObject root = JObject.Parse(message);
 
                 // Any parsed object counts as a sign of life, even one with no known section.
-                vxSetOnline(true);
+                setOnline(true);
 
                 // Sections are handled independently; one message may carry several.
                 if (root[ao.kg(-336955972)] is JValue nameValue && nameValue.Type == JTokenType.String)
                     setName(((string)nameValue).Trim());
 
                 if (root[ao.kg(-336954803)] is JObject items)
-                    vxOnList(items);
+                    readZones(items);
 
                 if (root[ao.kg(-336954791)] is JArray zones)
-                    vxOnZones(zones);
+                    readPatterns(zones);
 
                 if (root[ao.kg(-336954622)] is JObject pattern)
-                    vxOnPattern(pattern);
+                    readPattern(pattern);
 
                 if (root[ao.kg(-336954706)] is JObject shape)
-                    vxOnProbe(shape);
+                    readProbe(shape);
             }
             catch (Exception e)
             {
@@ -473,7 +473,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void vxOnList(JObject items)
+        private void readZones(JObject items)
         {
             onConsole?.Invoke(ao.kg(-336954604) + Address);
 
@@ -512,23 +512,23 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            // Run outside the lock because vxConfig may request a look over the socket.
+            // Run outside the lock because configure may request a look over the socket.
             foreach (var kvp in config)
-                vxConfig(kvp.Key, kvp.Value);
+                configure(kvp.Key, kvp.Value);
 
-            vxProbe(names);
+            probe(names);
 
             zonesListed.Set();
 
             // Notifications run outside the lock so handlers can call back into this class.
             foreach (var device in notify)
-                vpNotify(device);
+                notifyUpdate(device);
 
             if (isLinked)
-                vxAddDevices();
+                addDevices();
         }
 
-        private void vxOnZones(JArray zones)
+        private void readPatterns(JArray zones)
         {
             onConsole?.Invoke(string.Format(ao.kg(-336954572), Address, zones.Count));
 
@@ -590,13 +590,13 @@ namespace SOLNOTEC.Devices
             patternsListed.Set();
 
             foreach (var device in notify)
-                vpNotify(device);
+                notifyUpdate(device);
 
             if (isLinked)
-                vxAddDevices();
+                addDevices();
         }
 
-        private void vxOnPattern(JObject root)
+        private void readPattern(JObject root)
         {
             onConsole?.Invoke(ao.kg(-336954495) + Address);
 
@@ -624,11 +624,11 @@ namespace SOLNOTEC.Devices
                 jellyFishZone.withSOLNOTECLook(key, look);
 
                 if (jellyFishZone.ToString() != oldString)
-                    vpNotify(jellyFishZone);
+                    notifyUpdate(jellyFishZone);
             }
         }
 
-        private void vxOnProbe(JObject root)
+        private void readProbe(JObject root)
         {
             onConsole?.Invoke(ao.kg(-336954445) + Address);
 
@@ -643,7 +643,7 @@ namespace SOLNOTEC.Devices
 
             lock (zoneLock)
             {
-                // Stored even for names with no zone yet, for vxOnList to apply later.
+                // Stored even for names with no zone yet, for readZones to apply later.
                 foreach (string name in names)
                     probeReplies[name] = root;
             }
@@ -652,14 +652,14 @@ namespace SOLNOTEC.Devices
             {
                 var oldString = jellyFishZone.ToString();
 
-                vxConfig(jellyFishZone, root);
+                configure(jellyFishZone, root);
 
                 if (jellyFishZone.ToString() != oldString)
-                    vpNotify(jellyFishZone);
+                    notifyUpdate(jellyFishZone);
             }
         }
 
-        private void vxConfig(JellyFishZone zone, JObject root)
+        private void configure(JellyFishZone zone, JObject root)
         {
             onConsole?.Invoke(ao.kg(-336955269) + zone.Name);
 
@@ -675,10 +675,10 @@ namespace SOLNOTEC.Devices
             // A saved look is fetched only when the zone is active under a named mode and the
             // reply carried no look.
             if (active != 0 && mode != string.Empty && look == null)
-                vxLoad(mode);
+                loadLook(mode);
         }
 
-        private void vxLoad(string name)
+        private void loadLook(string name)
         {
             onConsole?.Invoke(ao.kg(-336955355) + name);
 
@@ -700,7 +700,7 @@ namespace SOLNOTEC.Devices
                 patternInFlight.Add(name);
             }
 
-            vxSend(ao.kg(-336954622), new[] { name.Substring(0, separator), name.Substring(separator + 1) });
+            send(ao.kg(-336954622), new[] { name.Substring(0, separator), name.Substring(separator + 1) });
         }
 
         internal JObject getLook(string path)
@@ -716,7 +716,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void vxSetOnline(bool on)
+        private void setOnline(bool on)
         {
             onConsole?.Invoke(string.Format(ao.kg(-336955166), Address, on));
 
@@ -737,16 +737,16 @@ namespace SOLNOTEC.Devices
                 foreach (var pattern in patterns)
                     pattern.isAvailable = on && pattern.isSaved;
 
-                notify = vxAllDevices();
+                notify = allDevices();
             }
 
             onConsole?.Invoke(ao.kg(-336956293) + Address + ao.kg(-336956588) + (on ? ao.kg(-336955248) : ao.kg(-336955258)));
 
             foreach (var device in notify)
-                vpNotify(device);
+                notifyUpdate(device);
         }
 
-        private List<SOLNOTECBaseDevice> vxAllDevices()
+        private List<SOLNOTECBaseDevice> allDevices()
         {
             onConsole?.Invoke(ao.kg(-336955229));
 
@@ -756,7 +756,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void vxAddDevices()
+        private void addDevices()
         {
             onConsole?.Invoke(ao.kg(-336955058));
 
@@ -764,9 +764,9 @@ namespace SOLNOTEC.Devices
 
             lock (zoneLock)
             {
-                // vxAllDevices takes zoneLock again; Monitor locks are re-entrant on the same
+                // allDevices takes zoneLock again; Monitor locks are re-entrant on the same
                 // thread.
-                add = vxAllDevices().Where(device => !notified.Contains(device)).ToList();
+                add = allDevices().Where(device => !notified.Contains(device)).ToList();
                 // Marked under the lock before onAdd runs, so each device is added once even when
                 // replies race.
                 notified.AddRange(add);
@@ -779,7 +779,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void vpNotify(SOLNOTECBaseDevice device)
+        private void notifyUpdate(SOLNOTECBaseDevice device)
         {
             onConsole?.Invoke(string.Format(ao.kg(-336955032), device));
 
@@ -798,7 +798,7 @@ namespace SOLNOTEC.Devices
 
             // Sends the same requests as a poll tick without waiting for the timer.
             if (!disposed)
-                vpOnPollTimedout();
+                pollTimedout();
         }
 
         internal bool hasLook(string path)
@@ -845,7 +845,7 @@ namespace SOLNOTEC.Devices
                 }
             };
 
-            bool result = vxSend(new JObject
+            bool result = send(new JObject
             {
                 { ao.kg(-336954647), ao.kg(-336954948) },
                 { ao.kg(-336954706), data }
@@ -885,26 +885,26 @@ namespace SOLNOTEC.Devices
                 z.withSOLNOTECName(true, pattern.Path, cached);
 
                 if (z.ToString() != oldString)
-                    vpNotify(z);
+                    notifyUpdate(z);
             }
 
             if (cached == null)
-                vxLoad(pattern.Path);
+                loadLook(pattern.Path);
         }
 
         internal void queue(JellyFishZone zone)
         {
             onConsole?.Invoke(ao.kg(-336953848) + zone.Name);
 
-            vpNotify(zone);
+            notifyUpdate(zone);
         }
 
-        private void vpOnPollException(string message, Exception e)
+        private void pollException(string message, Exception e)
         {
             onException?.Invoke(message, e);
         }
 
-        private void vxOnHeartbeatException(string message, Exception e)
+        private void heartbeatException(string message, Exception e)
         {
             onException?.Invoke(message, e);
         }
