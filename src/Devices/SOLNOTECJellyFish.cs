@@ -190,8 +190,8 @@ namespace SOLNOTEC.Devices
                     // 9000.
                     setPort(port > 0 && port < 65536 ? port : defaultPort);
 
-                    foreach (var cppllcBaseDevice in allDevices())
-                        cppllcBaseDevice.Address = Address;
+                    foreach (var device in allDevices())
+                        device.Address = Address;
 
                     // Reset before connecting, so the waits below return only on replies to this
                     // connection.
@@ -458,14 +458,14 @@ namespace SOLNOTEC.Devices
                 if (root[ao.kg(-336954803)] is JObject items)
                     readZones(items);
 
-                if (root[ao.kg(-336954791)] is JArray zones)
-                    readPatterns(zones);
+                if (root[ao.kg(-336954791)] is JArray patternList)
+                    readPatterns(patternList);
 
                 if (root[ao.kg(-336954622)] is JObject pattern)
                     readPattern(pattern);
 
-                if (root[ao.kg(-336954706)] is JObject shape)
-                    readProbe(shape);
+                if (root[ao.kg(-336954706)] is JObject probeReply)
+                    readProbe(probeReply);
             }
             catch (Exception e)
             {
@@ -477,23 +477,23 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(ao.kg(-336954604) + Address);
 
-            List<string> names = items.Properties().Select(p => p.Name).Where(nk=> nk != ao.kg(-336954576)).ToList();
+            List<string> names = items.Properties().Select(p => p.Name).Where(name => name != ao.kg(-336954576)).ToList();
             List<SOLNOTECBaseDevice> notify = new List<SOLNOTECBaseDevice>();
             List<KeyValuePair<JellyFishZone, JObject>> config = new List<KeyValuePair<JellyFishZone, JObject>>();
 
             lock (zoneLock)
             {
                 // Only names not seen before create zones.
-                foreach (string name1 in names.Where(n => zones.All(k => k.Name != n)))
+                foreach (string name in names.Where(n => zones.All(k => k.Name != n)))
                 {
-                    var z = new JellyFishZone(this, name1)
+                    var z = new JellyFishZone(this, name)
                     {
                         onConsole = onConsole,
                         onException = onException
                     };
 
                     // Applies a probe reply that arrived before the zone existed.
-                    if (probeReplies.TryGetValue(name1, out JObject item))
+                    if (probeReplies.TryGetValue(name, out JObject item))
                         config.Add(new KeyValuePair<JellyFishZone, JObject>(z, item));
 
                     zones.Add(z);
@@ -528,26 +528,26 @@ namespace SOLNOTEC.Devices
                 addDevices();
         }
 
-        private void readPatterns(JArray zones)
+        private void readPatterns(JArray entries)
         {
-            onConsole?.Invoke(string.Format(ao.kg(-336954572), Address, zones.Count));
+            onConsole?.Invoke(string.Format(ao.kg(-336954572), Address, entries.Count));
 
-            List<KeyValuePair<string, string>> paths = new List<KeyValuePair<string, string>>();
+            List<KeyValuePair<string, string>> folderTitles = new List<KeyValuePair<string, string>>();
 
-            foreach (var jellyFishziJObject in zones.OfType<JObject>())
+            foreach (var entry in entries.OfType<JObject>())
             {
-                string path = (jellyFishziJObject[ao.kg(-336954398)] as JValue)?.Value as string ?? string.Empty;
-                string fallback = (jellyFishziJObject[ao.kg(-336954372)] as JValue)?.Value as string ?? string.Empty;
+                string folder = (entry[ao.kg(-336954398)] as JValue)?.Value as string ?? string.Empty;
+                string title = (entry[ao.kg(-336954372)] as JValue)?.Value as string ?? string.Empty;
 
-                path = path.Trim();
-                fallback = fallback.Trim();
+                folder = folder.Trim();
+                title = title.Trim();
 
-                // Entries missing either field, or whose path starts with the given prefix, are
+                // Entries missing either field, or whose folder starts with the given prefix, are
                 // skipped.
-                if (path == string.Empty || fallback == string.Empty || path.StartsWith(ao.kg(-336954487)))
+                if (folder == string.Empty || title == string.Empty || folder.StartsWith(ao.kg(-336954487)))
                     continue;
 
-                paths.Add(new KeyValuePair<string, string>(path, fallback));
+                folderTitles.Add(new KeyValuePair<string, string>(folder, title));
             }
 
             List<SOLNOTECBaseDevice> notify = new List<SOLNOTECBaseDevice>();
@@ -556,9 +556,9 @@ namespace SOLNOTEC.Devices
             {
                 patternInFlight.Clear();
 
-                // A pattern is identified by path and fallback together; the same path with a new
-                // fallback adds another pattern.
-                foreach (var kvp in paths.Where(kvp =>
+                // A pattern is identified by folder and title together; the same folder with a new
+                // title adds another pattern.
+                foreach (var kvp in folderTitles.Where(kvp =>
                              patterns.All(p =>
                                  p.Folder != kvp.Key || p.Title != kvp.Value)))
                 {
@@ -569,7 +569,7 @@ namespace SOLNOTEC.Devices
                     });
                 }
 
-                var listed = paths.Select(kvp => kvp.Key).ToList();
+                var listed = folderTitles.Select(kvp => kvp.Key).ToList();
 
                 foreach (var pattern in patterns)
                 {
@@ -600,19 +600,19 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(ao.kg(-336954495) + Address);
 
-            string path
+            string folder
                 = ((root[ao.kg(-336954398)] as JValue)?.Value as string ?? string.Empty).Trim();
 
-            string fallback
+            string title
                 = ((root[ao.kg(-336954372)] as JValue)?.Value as string ?? string.Empty).Trim();
 
             var look = JellyFishLook.parse((root[ao.kg(-336954462)] as JValue)?.Value as string);
 
-            if (path == string.Empty || fallback == string.Empty || look == null)
+            if (folder == string.Empty || title == string.Empty || look == null)
                 return;
 
-            // The cache key joins path and fallback with a separator.
-            string key = path + ao.kg(-336956317) + fallback;
+            // The cache key joins folder and title with a separator.
+            string key = folder + ao.kg(-336956317) + title;
 
             lock (zoneLock)
                 patternCache[key] = look;
