@@ -51,10 +51,10 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("Open: " + uri);
 
-            Task.Run(vxReceive);
+            Task.Run(receive);
         }
 
-        private async Task vxReceive()
+        private async Task receive()
         {
             onConsole?.Invoke("Receive: " + uri);
 

@@ -28,17 +28,17 @@ namespace SOLNOTEC.Support
             // The path is in the processor's form, with backslashes.
             this.path = path.Replace('\\', Path.DirectorySeparatorChar);
             this.key = key;
-            polling.onTimedout = vxRead;
+            polling.onTimedout = read;
         }
 
         public void Start()
         {
             polling.onException = onException;
-            vxRead();
+            read();
             polling.Start(cPollSeconds);
         }
 
-        private void vxRead()
+        private void read()
         {
             bool set = false;
 

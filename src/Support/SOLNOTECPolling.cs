@@ -30,11 +30,11 @@ namespace SOLNOTEC.Support
                 timer = null;
 
                 if (!disposed && seconds > 0)
-                    timer = new SOLNOTECTimer(vxTick, seconds, true, lowPriority);
+                    timer = new SOLNOTECTimer(tick, seconds, true, lowPriority);
             }
         }
 
-        private void vxTick()
+        private void tick()
         {
             onConsole?.Invoke("Polling tick");
 

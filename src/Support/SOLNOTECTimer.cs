@@ -21,10 +21,10 @@ namespace SOLNOTEC.Support
             this.callback = callback;
             this.lowPriority = lowPriority;
             TimeSpan due = TimeSpan.FromSeconds(seconds);
-            timer = new Timer(vxTick, null, due, repeat ? due : Timeout.InfiniteTimeSpan);
+            timer = new Timer(tick, null, due, repeat ? due : Timeout.InfiniteTimeSpan);
         }
 
-        private void vxTick(object state)
+        private void tick(object state)
         {
             if (disposed)
                 return;
