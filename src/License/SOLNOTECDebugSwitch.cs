@@ -19,8 +19,8 @@ namespace SOLNOTEC.License
         Support.SOLNOTECLogger _logger = new Support.SOLNOTECLogger();
         string _driverVersion = SOLNOTECLicenseFiles.noVersion;
         object _lock = new object();
-        Support.SOLNOTECPolling _oneX0Poll;
-        bool _oneX0Active;
+        Support.SOLNOTECPolling _alsoOnPoll;
+        bool _alsoOnActive;
         bool _disposed;
         public Action<bool> onChanged;
         public Action<string, Exception> onException;
@@ -66,7 +66,7 @@ namespace SOLNOTEC.License
             onConsole?.Invoke("Dispose");
             // Set first so poll and flag callbacks arriving during teardown return early.
             _disposed = true;
-            _oneX0Poll?.Dispose();
+            _alsoOnPoll?.Dispose();
             _solnotecFileFlagSOLNOTEC?.Dispose();
             _solnotecFileFlagDebug?.Dispose();
             Logger?.Stop();
@@ -100,17 +100,17 @@ namespace SOLNOTEC.License
             if (alsoOn == null)
                 return;
 
-            _oneX0Poll = new Support.SOLNOTECPolling();
-            _oneX0Poll.lowPriority = false;
-            _oneX0Poll.onException = myOnException;
-            _oneX0Poll.onTimedout = My1x0Timedout;
-            _oneX0Poll.Start(30);
+            _alsoOnPoll = new Support.SOLNOTECPolling();
+            _alsoOnPoll.lowPriority = false;
+            _alsoOnPoll.onException = myOnException;
+            _alsoOnPoll.onTimedout = myAlsoOnTimedout;
+            _alsoOnPoll.Start(30);
             // Checks once immediately instead of waiting for the first poll.
-            My1x0Timedout();
+            myAlsoOnTimedout();
             }
 
 
-        void My1x0Timedout()
+        void myAlsoOnTimedout()
             {
             if (_disposed)
                 return;
@@ -127,10 +127,10 @@ namespace SOLNOTEC.License
                 }
 
             // Only a change of state goes on to myOnChanged.
-            if (b == _oneX0Active)
+            if (b == _alsoOnActive)
                 return;
 
-            _oneX0Active = b;
+            _alsoOnActive = b;
             myOnChanged();
             }
 
@@ -153,7 +153,7 @@ namespace SOLNOTEC.License
             lock (_lock)
                 {
                 // With atStart set, debug stays on whatever the flags say.
-                t = (_atStart || _oneX0Active || (_solnotecFileFlagSOLNOTEC?.isSet ?? false) || (_solnotecFileFlagDebug?.isSet ?? false));
+                t = (_atStart || _alsoOnActive || (_solnotecFileFlagSOLNOTEC?.isSet ?? false) || (_solnotecFileFlagDebug?.isSet ?? false));
                 if (t == isOn)
                     return;
 

@@ -13,7 +13,7 @@ namespace SOLNOTEC.License
         public static Action<string> onConsole;
         public static Action<string, Exception> onException;
         static readonly object _lock = new object();
-        static string _s = string.Empty;
+        static string _version = string.Empty;
         static int _maj;
         static int _min;
         static int _failCount;
@@ -25,7 +25,7 @@ namespace SOLNOTEC.License
             lock (_lock)
                 {
                 CheckVersion();
-                return _s;
+                return _version;
                 }
             }
 
@@ -37,7 +37,7 @@ namespace SOLNOTEC.License
                 CheckVersion();
 
                 // An unknown version returns the caller's default.
-                if (_s == string.Empty)
+                if (_version == string.Empty)
                     return unknown;
                 // Version 2.8 passes atLeast(2, 7) but fails atLeast(3, 0).
                 return _maj > major || (_maj == major && _min >= minor);
@@ -46,7 +46,7 @@ namespace SOLNOTEC.License
 
         static void CheckVersion()
             {
-            if (_s != string.Empty)
+            if (_version != string.Empty)
                 return;
 
             // The first three failures retry on every call. After that, retries wait 60000 ms from
@@ -69,11 +69,11 @@ namespace SOLNOTEC.License
                 onConsole?.Invoke(string.Format("Send control system command: {0} - success: {1}", sent, m.Success));
                 if (!m.Success)
                     return;
-                // Named groups number in order: 1 ver, 2 maj, 3 min. _s is set last, so a failed
-                // parse leaves the version unknown.
+                // Named groups number in order: 1 ver, 2 maj, 3 min. _version is set last, so a
+                // failed parse leaves the version unknown.
                 _maj = int.Parse(m.Groups[2].Value);
                 _min = int.Parse(m.Groups[3].Value);
-                _s = m.Groups[1].Value;
+                _version = m.Groups[1].Value;
                 }
             catch (Exception e)
                 {
