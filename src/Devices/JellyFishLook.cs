@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using JLook = Newtonsoft.Json.Linq.JObject;
 
 namespace SOLNOTEC.Devices
     {
@@ -17,13 +16,13 @@ namespace SOLNOTEC.Devices
         /// Returns null for null, blank or non-object text and for any parse error, so callers only
         /// need a null check.
         /// </summary>
-        public static JLook parse(string text)
+        public static JObject parse(string text)
             {
             onConsole?.Invoke("Parsing text: [" + text + "]");
             try
                 {
                 text = (text ?? string.Empty).Trim();
-                return text.StartsWith("{") ? JLook.Parse(text) : null;
+                return text.StartsWith("{") ? JObject.Parse(text) : null;
                 }
             catch (Exception /*e*/)
                 {
@@ -36,11 +35,11 @@ namespace SOLNOTEC.Devices
         /// still(300, -5, 10, 0) gives colors [255, 0, 10] at brightness 1. The mode matches
         /// typeStill, so isStill accepts the result.
         /// </summary>
-        public static JLook still(int r, int g, int b, int brightness)
+        public static JObject still(int r, int g, int b, int brightness)
             {
             onConsole?.Invoke(string.Format("still for {0} {1} {2}", r, g, b, brightness));
 
-            JLook result = new JLook
+            return new JObject
                 {
                 { "colors", new JArray
                     {
@@ -50,11 +49,11 @@ namespace SOLNOTEC.Devices
                     }
                 },
                 { "ws-pixel-speed", 2 },
-                { "mode", "Color" },
+                { "mode", typeStill },
                 { "name", "###__TemporaryColorIsSpecialCase__###" },
                 { "effect", 1 },
                 { "show", 1 },
-                { "scene", new JLook
+                { "scene", new JObject
                     {
                     { "fps", 10 },
                     { "brightness", Math.Max(1, Math.Min(100, brightness)) },
@@ -65,11 +64,10 @@ namespace SOLNOTEC.Devices
                 },
                 { "sceneName", "&And light" }
                 };
-            return result;
             }
 
 
-        public static JLook white()
+        public static JObject white()
             {
             onConsole?.Invoke("White");
             return still(255, 255, 255, 100);
@@ -79,15 +77,15 @@ namespace SOLNOTEC.Devices
         /// Works on a deep clone, so the caller's look is never changed. A missing scene is
         /// replaced by the default one. Brightness is clamped to 1..100.
         /// </summary>
-        public static JLook withBrightness(JLook look, int brightness)
+        public static JObject withBrightness(JObject look, int brightness)
             {
             onConsole?.Invoke("With brightness: " + brightness);
-            JLook result = (JLook)look.DeepClone();
-            JLook scene = result["scene"] as JLook;
+            JObject result = (JObject)look.DeepClone();
+            JObject scene = result["scene"] as JObject;
             int b = Math.Max(1, Math.Min(100, brightness));
             if (scene == null)
                 {
-                result["scene"] = new JLook
+                result["scene"] = new JObject
                     {
                     { "fps", 10 },
                     { "brightness", b },
@@ -105,10 +103,10 @@ namespace SOLNOTEC.Devices
         /// Returns 0 when the look, the scene or the value is missing or not an integer. Otherwise
         /// the value is clamped to 0..100. Callers treat 0 as "no brightness known".
         /// </summary>
-        public static int brightness(JLook look)
+        public static int brightness(JObject look)
             {
             onConsole?.Invoke("Brightness");
-            JValue v = (look?["scene"] as JLook)?["brightness"] as JValue;
+            JValue v = (look?["scene"] as JObject)?["brightness"] as JValue;
             return v != null && int.TryParse(v.ToString(), out int r) ? Math.Max(0, Math.Min(100, r)) : 0;
             }
 
@@ -116,7 +114,7 @@ namespace SOLNOTEC.Devices
         /// Only the first three entries are read. Null is returned if there are fewer than three or
         /// if any entry is not integer text.
         /// </summary>
-        public static int[] firstColor(JLook look)
+        public static int[] firstColor(JObject look)
             {
             onConsole?.Invoke("First color");
             JArray x = look?["colors"] as JArray;
@@ -142,7 +140,7 @@ namespace SOLNOTEC.Devices
         /// Needs exactly three colours, so a "Color" look with more entries does not count as
         /// still.
         /// </summary>
-        public static bool isStill(JLook look)
+        public static bool isStill(JObject look)
             {
             onConsole?.Invoke("Is still");
             string x = (look?["mode"] as JValue)?.Value as string;
