@@ -418,14 +418,14 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(ao.kg(-336954691) + Address + ao.kg(-336956588) + jsonObject.ToString(Formatting.None));
 
-            string send = jsonObject.ToString(Formatting.None);
+            string text = jsonObject.ToString(Formatting.None);
             CPLLCWS wsLocal = ws;
 
             // Returns false without sending when no socket is connected; queue reports this.
             if (wsLocal == null || disposed || !wsLocal.Connected)
                 return false;
 
-            wsLocal.Send(send);
+            wsLocal.Send(text);
 
             return true;
         }
