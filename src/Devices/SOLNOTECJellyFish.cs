@@ -866,19 +866,19 @@ namespace SOLNOTEC.Devices
                 return;
 
             // A pattern is applied to every listed zone.
-            var zones = Zones.Where(z => z.isListed).ToList();
+            var listedZones = Zones.Where(z => z.isListed).ToList();
 
-            if (zones.Count == 0)
+            if (listedZones.Count == 0)
                 return;
 
-            if (!queue(zones.Select(zone => zone.Name), true, pattern.Path, null))
+            if (!queue(listedZones.Select(zone => zone.Name), true, pattern.Path, null))
                 return;
 
             // Zones are updated locally once the send succeeds; if the look is not cached yet, it
             // is fetched below.
             JObject cached = getLook(pattern.Path);
 
-            foreach (JellyFishZone z in zones)
+            foreach (JellyFishZone z in listedZones)
             {
                 var oldString = z.ToString();
 
